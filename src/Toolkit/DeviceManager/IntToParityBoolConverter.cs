@@ -1,0 +1,27 @@
+using System;
+using System.Windows.Data;
+
+namespace Toolkit.DeviceManager
+{
+	/// <summary>
+	/// Maps an int to true when even and false when odd. A null or non-int value throws on the
+	/// cast.
+	/// </summary>
+	public class IntToParityBoolConverter : System.Windows.Data.IValueConverter
+	{
+		#region IValueConverter 成员
+
+		public object Convert(object value, Type targertType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			var val = (int)value;
+			return val % 2 == 0;
+		}
+
+		public object ConvertBack(object value, Type targertType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			throw new NotSupportedException();
+		}
+
+		#endregion
+	}
+}
