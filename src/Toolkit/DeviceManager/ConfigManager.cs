@@ -306,7 +306,7 @@ namespace Toolkit.DeviceManager
                     foreach (JsonData data in table)
                     {
                         string subTableName = data.ToString();
-                        setRet = setConfig(subTableName, table[name]);
+                        setRet = setConfig(subTableName, table[subTableName]);
                         if (!setRet)
                         {
                             return false;

@@ -5,17 +5,6 @@ using System.ComponentModel;
 namespace Toolkit.DeviceManager
 {
     /// <summary>
-    /// 操作结果类型
-    /// </summary>
-    public enum OptResultType
-    {
-        None,            //无操作
-        Doing,           //正在操作
-        Success,         //操作成功
-        Failed           //操作失败
-    }
-
-    /// <summary>
     /// One entry in the discovered-device list; setters raise no events, so callers must call
     /// CallPropertyChanged after updating.
     /// </summary>

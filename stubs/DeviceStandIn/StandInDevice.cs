@@ -1,0 +1,251 @@
+// Stand-in for a network camera or recorder (see README). It holds its own settings and answers
+// the discovery protocol on its address: search, setConfig, getEncryptString and resetPassword.
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using LitJson;
+using Toolkit.DeviceManager;
+
+namespace DeviceStandIn
+{
+    public class StandInDevice : IDisposable
+    {
+        // 设置: 命令行上以 "名称=值" 给出
+        public string IP = "127.0.0.2";
+        public string MAC = "02:00:00:00:00:02";
+        public string SerialNo = "SN0000002";
+        public string DeviceClass = "IPC";
+        public string DeviceType = "IPC-STANDIN";
+        public string MachineName = "StandIn";
+        public string Manufacturer = "StandIn";
+        public string Vendor = "StandIn";
+        public string Version = "1.0.0";
+        public string SubnetMask = "255.0.0.0";
+        public string Gateway = "127.0.0.1";
+        public bool DhcpEnable = false;
+        public int HttpPort = 0;
+        public string Password = "admin";
+        public string ResetKey = "";
+        public int AlarmInputChannels = 0;
+        public int AlarmOutputChannels = 0;
+        public int VideoInputChannels = 1;
+        public int VideoOutputChannels = 0;
+        public int RemoteVideoInputChannels = 0;
+
+        /// <summary>
+        /// The password a reset with the right key leaves.
+        /// </summary>
+        public const string DEFAULT_PASSWORD = "admin";
+
+        Socket _udp = null;
+        Socket _udpMulticast = null;
+        bool _bStop = false;
+
+        /// <summary>
+        /// Sets the field named before '=' from the text after it.
+        /// </summary>
+        public void SetSetting(string strArg)
+        {
+            int nSplit = strArg.IndexOf('=');
+            FieldInfo field = nSplit > 0 ? GetType().GetField(strArg.Substring(0, nSplit)) : null;
+            if (field == null)
+                throw new ArgumentException("Unknown setting: " + strArg);
+            field.SetValue(this, Convert.ChangeType(strArg.Substring(nSplit + 1), field.FieldType));
+        }
+
+        /// <summary>
+        /// Binds the discovery port on IP and joins the multicast group on that address's
+        /// interface where the system lets it.
+        /// </summary>
+        public void Start()
+        {
+            IPAddress address = IPAddress.Parse(IP);
+            _udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            _udp.Bind(new IPEndPoint(address, DeviceDiscover.DISCOVER_PORT));
+            StartThread(ThreadUdp, _udp);
+            try
+            {
+                // Windows hands group traffic to a socket bound to the interface address; other
+                // systems only to one bound to the group.
+                MulticastOption option = new MulticastOption(DeviceDiscover.MULTICAST_ADDRESS, address);
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                {
+                    _udp.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, option);
+                }
+                else
+                {
+                    _udpMulticast = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    _udpMulticast.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    _udpMulticast.Bind(new IPEndPoint(DeviceDiscover.MULTICAST_ADDRESS, DeviceDiscover.DISCOVER_PORT));
+                    _udpMulticast.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, option);
+                    StartThread(ThreadUdp, _udpMulticast);
+                }
+            }
+            catch (SocketException e)
+            {
+                Console.WriteLine("No multicast on " + IP + ": " + e.Message);
+            }
+        }
+
+        public void Dispose()
+        {
+            _bStop = true;
+            if (_udp != null)
+                _udp.Close();
+            if (_udpMulticast != null)
+                _udpMulticast.Close();
+        }
+
+        static void StartThread(ParameterizedThreadStart start, object state)
+        {
+            Thread thread = new Thread(start);
+            thread.IsBackground = true;
+            thread.Start(state);
+        }
+
+        void ThreadUdp(object state)
+        {
+            Socket socket = (Socket)state;
+            byte[] buf = new byte[8192];
+            while (!_bStop)
+            {
+                EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
+                int nLen;
+                try
+                {
+                    nLen = socket.ReceiveFrom(buf, ref remote);
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
+                byte[] data = new byte[nLen];
+                Array.Copy(buf, data, nLen);
+                foreach (string strMsg in new VSDiscoverParser().Deal(data))
+                {
+                    string strReply = Answer(strMsg);
+                    if (strReply == null)
+                        continue;
+                    try
+                    {
+                        _udp.SendTo(MakeFrame(strReply), remote);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The reply to one request, or null where a device keeps silent: a request for another
+        /// MAC, an unknown method or a body that is no JSON.
+        /// </summary>
+        string Answer(string strMsg)
+        {
+            try
+            {
+                JsonData jd = JsonMapper.ToObject(strMsg);
+                string method = jd["method"].ValueAsString();
+                JsonData param = jd["params"];
+                lock (this)
+                {
+                    if (method == "deviceDiscovery.refresh")
+                        return Reply(method, true, "deviceInfo", DeviceInfo());
+                    if (jd["mac"].ValueAsString().ToLower() != MAC.ToLower())
+                        return null;
+                    if (method == "VSDiscover.setConfig")
+                    {
+                        string strPassword = DeviceClass.ToLower() == "nvr" ? DeviceManager.GetSuperencipherment(Password) : Password;
+                        if (param["password"].ValueAsString() != DeviceManager.EncryptAuthorization("admin", strPassword, "Login to " + SerialNo))
+                            return Reply(method, false, null, null);
+                        JsonData cfg = param["deviceConfig"];
+                        HttpPort = cfg["HttpPort"].ValueAsInt();
+                        JsonData ipv4 = cfg["IPv4Address"];
+                        if (ipv4 != null)
+                        {
+                            IP = ipv4["IPAddress"].ValueAsString();
+                            SubnetMask = ipv4["SubnetMask"].ValueAsString();
+                            Gateway = ipv4["DefaultGateway"].ValueAsString();
+                            DhcpEnable = ipv4["DhcpEnable"].ValueAsBoolean();
+                        }
+                        return Reply(method, true, null, null);
+                    }
+                    if (method == "VSDiscover.getEncryptString")
+                        return Reply(method, true, "encryptString", "<KeyRequest SerialNo=\"" + SerialNo + "\" MAC=\"" + MAC + "\"/>");
+                    if (method == "VSDiscover.resetPassword")
+                    {
+                        bool bOK = ResetKey != "" && param["code"].ValueAsString() == ResetKey;
+                        if (bOK)
+                            Password = DEFAULT_PASSWORD;
+                        return Reply(method, bOK, null, null);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return null;
+        }
+
+        string Reply(string method, bool bResult, string strKey, JsonData value)
+        {
+            JsonData reply = new JsonData();
+            reply["mac"] = MAC;
+            reply["method"] = method;
+            reply["result"] = bResult;
+            if (strKey != null)
+            {
+                reply["params"] = new JsonData();
+                reply["params"][strKey] = value;
+            }
+            return reply.ToJson();
+        }
+
+        JsonData DeviceInfo()
+        {
+            JsonData ipv4 = new JsonData();
+            ipv4["DefaultGateway"] = Gateway;
+            ipv4["DhcpEnable"] = DhcpEnable;
+            ipv4["IPAddress"] = IP;
+            ipv4["SubnetMask"] = SubnetMask;
+            JsonData info = new JsonData();
+            info["HttpPort"] = HttpPort;
+            info["IPv4Address"] = ipv4;
+            info["Port"] = DeviceDiscover.DISCOVER_PORT;
+            info["SerialNo"] = SerialNo;
+            info["DeviceClass"] = DeviceClass;
+            info["DeviceType"] = DeviceType;
+            info["MachineName"] = MachineName;
+            info["Manufacturer"] = Manufacturer;
+            info["Vendor"] = Vendor;
+            info["Version"] = Version;
+            info["AlarmInputChannels"] = AlarmInputChannels;
+            info["AlarmOutputChannels"] = AlarmOutputChannels;
+            info["VideoInputChannels"] = VideoInputChannels;
+            info["VideoOutputChannels"] = VideoOutputChannels;
+            info["RemoteVideoInputChannels"] = RemoteVideoInputChannels;
+            return info;
+        }
+
+        /// <summary>
+        /// The 32-byte header that VSDiscoverParser writes (size 32, "VSIP", PacketLen at 16 and
+        /// MessageLen at 24, both the body length) and the body.
+        /// </summary>
+        static byte[] MakeFrame(string strJson)
+        {
+            byte[] body = Encoding.ASCII.GetBytes(strJson);
+            byte[] frame = new byte[32 + body.Length];
+            BitConverter.GetBytes(32).CopyTo(frame, 0);
+            Encoding.ASCII.GetBytes("VSIP").CopyTo(frame, 4);
+            BitConverter.GetBytes(body.Length).CopyTo(frame, 16);
+            BitConverter.GetBytes(body.Length).CopyTo(frame, 24);
+            body.CopyTo(frame, 32);
+            return frame;
+        }
+    }
+}
