@@ -1,6 +1,8 @@
 // Stand-in for a network camera or recorder (see README). It holds its own settings and answers
-// the discovery protocol on its address: search, setConfig, getEncryptString and resetPassword.
+// the discovery protocol on its address: search, setConfig, getEncryptString and resetPassword;
+// on its HTTP port it takes a firmware upgrade.
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -9,6 +11,7 @@ using System.Text;
 using System.Threading;
 using LitJson;
 using Toolkit.DeviceManager;
+using Toolkit.UpgradeTool;
 
 namespace DeviceStandIn
 {
@@ -41,8 +44,14 @@ namespace DeviceStandIn
         /// </summary>
         public const string DEFAULT_PASSWORD = "admin";
 
+        /// <summary>
+        /// The last firmware an upgrade delivered whole.
+        /// </summary>
+        public byte[] Firmware = null;
+
         Socket _udp = null;
         Socket _udpMulticast = null;
+        TcpListener _tcp = null;
         bool _bStop = false;
 
         /// <summary>
@@ -59,11 +68,16 @@ namespace DeviceStandIn
 
         /// <summary>
         /// Binds the discovery port on IP and joins the multicast group on that address's
-        /// interface where the system lets it.
+        /// interface where the system lets it; listens on HttpPort (0: a free port, then
+        /// reported as HttpPort).
         /// </summary>
         public void Start()
         {
             IPAddress address = IPAddress.Parse(IP);
+            _tcp = new TcpListener(address, HttpPort);
+            _tcp.Start();
+            HttpPort = ((IPEndPoint)_tcp.LocalEndpoint).Port;
+            StartThread(ThreadTcp, null);
             _udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             _udp.Bind(new IPEndPoint(address, DeviceDiscover.DISCOVER_PORT));
             StartThread(ThreadUdp, _udp);
@@ -98,6 +112,8 @@ namespace DeviceStandIn
                 _udp.Close();
             if (_udpMulticast != null)
                 _udpMulticast.Close();
+            if (_tcp != null)
+                _tcp.Stop();
         }
 
         static void StartThread(ParameterizedThreadStart start, object state)
@@ -139,6 +155,111 @@ namespace DeviceStandIn
                     }
                 }
             }
+        }
+
+        void ThreadTcp(object state)
+        {
+            while (!_bStop)
+            {
+                try
+                {
+                    StartThread(ServeTcp, _tcp.AcceptTcpClient());
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// One connection: the first byte tells an upgrade (a DVRIP login, 0xa0) from a web
+        /// request.
+        /// </summary>
+        void ServeTcp(object state)
+        {
+            using (TcpClient client = (TcpClient)state)
+            {
+                try
+                {
+                    byte[] first = new byte[1];
+                    client.Client.Receive(first, SocketFlags.Peek);
+                    if (first[0] == 0xa0)
+                        ServeUpgrade(client.GetStream());
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// The login, then upgrade packets until End; the whole is accepted when its length is
+        /// the packets' total length and it starts with "DH". Each answer is the header
+        /// UpgradeWorker reads.
+        /// </summary>
+        void ServeUpgrade(NetworkStream stream)
+        {
+            byte[] head = ReadFull(stream, 32);
+            string strUnion = Encoding.ASCII.GetString(ReadFull(stream, BitConverter.ToInt32(head, 4))).TrimEnd('\0');
+            string strPassword = strUnion != "" ? strUnion.Substring(strUnion.IndexOf("&&") + 2) : Encoding.ASCII.GetString(head, 16, 8).TrimEnd('\0');
+            string strExpected;
+            lock (this)
+            {
+                strExpected = head[27] == 0x08 ? DeviceManager.EncryptAuthorization("admin", Password, "Login to " + SerialNo) : Password;
+            }
+            bool bLogin = strPassword == strExpected;
+            WriteAnswer(stream, head[0], bLogin ? UpgradeWorker.RESULT_OK : UpgradeWorker.RESULT_WRONG_PASSWORD);
+            if (!bLogin)
+                return;
+
+            MemoryStream received = new MemoryStream();
+            while (true)
+            {
+                head = ReadFull(stream, 32);
+                byte[] chunk = ReadFull(stream, BitConverter.ToInt32(head, 4));
+                if (head[0] != 0xc7)
+                {
+                    WriteAnswer(stream, head[0], UpgradeWorker.RESULT_FAIL);
+                    return;
+                }
+                // byte 24: 1 start, 2 end, 3 normal
+                if (head[24] == 0x01)
+                    received.SetLength(0);
+                received.Write(chunk, 0, chunk.Length);
+                if (head[24] != 0x02)
+                {
+                    WriteAnswer(stream, head[0], UpgradeWorker.RESULT_OK);
+                    continue;
+                }
+                byte[] firmware = received.ToArray();
+                bool bOK = firmware.Length == BitConverter.ToInt32(head, 28) && firmware.Length >= 2 && firmware[0] == 'D' && firmware[1] == 'H';
+                if (bOK)
+                    Firmware = firmware;
+                Console.WriteLine(IP + ": firmware of " + firmware.Length + " bytes " + (bOK ? "accepted" : "refused"));
+                WriteAnswer(stream, head[0], bOK ? UpgradeWorker.RESULT_OK : UpgradeWorker.RESULT_FAIL);
+                return;
+            }
+        }
+
+        static void WriteAnswer(NetworkStream stream, byte command, byte result)
+        {
+            byte[] answer = new byte[UpgradeWorker.ANSWER_LENGTH];
+            answer[0] = command;
+            answer[UpgradeWorker.ANSWER_RESULT_OFFSET] = result;
+            stream.Write(answer, 0, answer.Length);
+        }
+
+        static byte[] ReadFull(Stream stream, int nLength)
+        {
+            byte[] buf = new byte[nLength];
+            for (int nRead = 0; nRead < nLength;)
+            {
+                int nLen = stream.Read(buf, nRead, nLength - nRead);
+                if (nLen == 0)
+                    throw new EndOfStreamException();
+                nRead += nLen;
+            }
+            return buf;
         }
 
         /// <summary>
