@@ -1,6 +1,6 @@
 // Stand-in for a network camera or recorder (see README). It holds its own settings and answers
 // the discovery protocol on its address: search, setConfig, getEncryptString and resetPassword;
-// on its HTTP port it takes a firmware upgrade.
+// on its HTTP port it takes a firmware upgrade and answers the web client's JSON calls.
 using System;
 using System.IO;
 using System.Net;
@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using LitJson;
 using Toolkit.DeviceManager;
@@ -38,6 +39,8 @@ namespace DeviceStandIn
         public int VideoInputChannels = 1;
         public int VideoOutputChannels = 0;
         public int RemoteVideoInputChannels = 0;
+        public string ProductDefinition = "PD-STANDIN";
+        public string Product3AName = "3A-STANDIN";
 
         /// <summary>
         /// The password a reset with the right key leaves.
@@ -53,6 +56,9 @@ namespace DeviceStandIn
         Socket _udpMulticast = null;
         TcpListener _tcp = null;
         bool _bStop = false;
+        // 网页登录: 本次的随机数和会话
+        string _strRandom = "";
+        string _strSession = "";
 
         /// <summary>
         /// Sets the field named before '=' from the text after it.
@@ -185,6 +191,8 @@ namespace DeviceStandIn
                     client.Client.Receive(first, SocketFlags.Peek);
                     if (first[0] == 0xa0)
                         ServeUpgrade(client.GetStream());
+                    else
+                        ServeWeb(client.GetStream());
                 }
                 catch (Exception)
                 {
@@ -239,6 +247,88 @@ namespace DeviceStandIn
                 WriteAnswer(stream, head[0], bOK ? UpgradeWorker.RESULT_OK : UpgradeWorker.RESULT_FAIL);
                 return;
             }
+        }
+
+        /// <summary>
+        /// One HTTP request: POST /rpc with a JSON body; anything else is not found.
+        /// </summary>
+        void ServeWeb(NetworkStream stream)
+        {
+            string strHead = "";
+            while (!strHead.EndsWith("\r\n\r\n"))
+                strHead += (char)ReadFull(stream, 1)[0];
+            Match length = Regex.Match(strHead, @"Content-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+            string strBody = Encoding.UTF8.GetString(ReadFull(stream, length.Success ? int.Parse(length.Groups[1].Value) : 0));
+            string strStatus = "200 OK";
+            string strReply = "";
+            if (strHead.StartsWith("POST /rpc "))
+                strReply = AnswerWeb(strBody);
+            else
+                strStatus = "404 Not Found";
+            byte[] reply = Encoding.UTF8.GetBytes(strReply);
+            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + strStatus + "\r\nContent-Type: application/json\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n");
+            stream.Write(head, 0, head.Length);
+            stream.Write(reply, 0, reply.Length);
+        }
+
+        /// <summary>
+        /// A fresh random per login, the admin password checked against it, then the session for
+        /// the product definition, the boot parameter and logout.
+        /// </summary>
+        string AnswerWeb(string strBody)
+        {
+            JsonData reply = new JsonData();
+            reply["result"] = false;
+            try
+            {
+                JsonData request = JsonMapper.ToObject(strBody);
+                string method = request["method"].ValueAsString();
+                JsonData param = request["params"];
+                lock (this)
+                {
+                    bool bSession = _strSession != "" && request["session"].ValueAsString() == _strSession;
+                    if (method == "session.challenge")
+                    {
+                        _strRandom = Guid.NewGuid().ToString("N");
+                        reply["params"] = new JsonData();
+                        reply["params"]["realm"] = "Login to " + SerialNo;
+                        reply["params"]["random"] = _strRandom;
+                        reply["result"] = true;
+                    }
+                    else if (method == "session.login")
+                    {
+                        string strExpected = VSWebClient.EncryptAuthorization("admin", Password, "Login to " + SerialNo, _strRandom);
+                        if (_strRandom != "" && param["userName"].ValueAsString() == "admin" && param["password"].ValueAsString() == strExpected)
+                        {
+                            _strSession = Guid.NewGuid().ToString("N");
+                            reply["session"] = _strSession;
+                            reply["result"] = true;
+                        }
+                        _strRandom = "";
+                    }
+                    else if (method == "product.getDefinition" && bSession && param["name"].ValueAsString() == "Device")
+                    {
+                        reply["params"] = new JsonData();
+                        reply["params"]["definition"] = ProductDefinition;
+                        reply["result"] = true;
+                    }
+                    else if (method == "bootParameter.get" && bSession && param["name"].ValueAsString() == "PRODUCT_3A_NAME")
+                    {
+                        reply["params"] = new JsonData();
+                        reply["params"]["PRODUCT_3A_NAME"] = Product3AName;
+                        reply["result"] = true;
+                    }
+                    else if (method == "session.logout" && bSession)
+                    {
+                        _strSession = "";
+                        reply["result"] = true;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return reply.ToJson();
         }
 
         static void WriteAnswer(NetworkStream stream, byte command, byte result)

@@ -9,16 +9,16 @@ using Xunit;
 namespace Toolkit.Tests
 {
     /// <summary>
-    /// The batch upgrade's parts: ImageMaker on the chosen file, UpgradeWorker against the
-    /// stand-in.
+    /// The batch upgrade's parts, ImageMaker on the chosen file and UpgradeWorker, and the model
+    /// query's VSWebClient, against the stand-in.
     /// </summary>
-    public class UpgradeTests : IDisposable
+    public class UpgradeToolTests : IDisposable
     {
         readonly StandInDevice _ipc = new StandInDevice { IP = "127.0.0.2", SerialNo = "SN-A", Password = "pass-a" };
         readonly StandInDevice _nvr = new StandInDevice { IP = "127.0.0.3", MAC = "02:00:00:00:00:03", SerialNo = "SN-B", DeviceClass = "NVR", Password = "nvr-password" };
         readonly string _strFile = Path.GetTempFileName();
 
-        public UpgradeTests()
+        public UpgradeToolTests()
         {
             _ipc.Start();
             _nvr.Start();
@@ -66,13 +66,33 @@ namespace Toolkit.Tests
         {
             byte[] firmware = Firmware(UpgradeWorker.PACKET_SIZE * 2 + 100);
             UpgradeWorker worker = new UpgradeWorker();
-            string strPassword = Toolkit.DeviceManager.DeviceManager.EncryptAuthorization("admin", "pass-a", "Login to SN-A");
+            string strPassword = VSWebClient.EncryptAuthorization("admin", "pass-a", "Login to SN-A", "");
 
             Assert.True(worker.StartUpgrade(_ipc.IP, _ipc.HttpPort, "admin", strPassword, true, firmware));
             UpgradeResult result = WaitEnd(worker);
 
             Assert.Equal((UpgradeResult.UpgradeState.Success, 100), (result.State, result.Process));
             Assert.Equal(firmware, _ipc.Firmware);
+        }
+
+        [Fact]
+        public void QueryModelGivesTheDevicesDefinitions()
+        {
+            VSWebClient client = new VSWebClient(_ipc.IP, _ipc.HttpPort, "admin", "pass-a");
+            Assert.True(client.Login(out string msg), msg);
+            Assert.True(client.GetProductDefinition("Device", out LitJson.JsonData data, out msg), msg);
+            Assert.Equal("PD-STANDIN", data.ValueAsString());
+            Assert.True(client.GetBootParameter("PRODUCT_3A_NAME", out data, out msg), msg);
+            Assert.Equal("3A-STANDIN", data["PRODUCT_3A_NAME"].ValueAsString());
+            Assert.False(client.GetBootParameter("PRODUCT_NAME", out data, out msg));
+            Assert.Equal("Unknown name", msg);
+            Assert.True(client.Logout(out msg), msg);
+            Assert.False(client.GetProductDefinition("Device", out data, out msg));
+
+            Assert.False(new VSWebClient(_ipc.IP, _ipc.HttpPort, "admin", "pass-b").Login(out msg));
+            Assert.Equal("Wrong password", msg);
+            Assert.False(new VSWebClient("127.0.0.9", _ipc.HttpPort, "admin", "pass-a").Login(out msg));
+            Assert.Equal("Device unreachable", msg);
         }
 
         [Fact]
