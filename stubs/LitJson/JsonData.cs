@@ -35,11 +35,11 @@ namespace LitJson
         public JsonData()
         {
         }
-        public JsonData(string value) { _type = JsonType.String; _value = value; }
-        public JsonData(int value) { _type = JsonType.Int; _value = value; }
-        public JsonData(long value) { _type = JsonType.Long; _value = value; }
-        public JsonData(double value) { _type = JsonType.Double; _value = value; }
-        public JsonData(bool value) { _type = JsonType.Boolean; _value = value; }
+        JsonData(string value) { _type = JsonType.String; _value = value; }
+        JsonData(int value) { _type = JsonType.Int; _value = value; }
+        JsonData(long value) { _type = JsonType.Long; _value = value; }
+        JsonData(double value) { _type = JsonType.Double; _value = value; }
+        JsonData(bool value) { _type = JsonType.Boolean; _value = value; }
 
         public static implicit operator JsonData(string value) { return new JsonData(value); }
         public static implicit operator JsonData(int value) { return new JsonData(value); }
