@@ -40,8 +40,7 @@ namespace Toolkit.DeviceManager
 			try
 			{
 				_socket = OpenSocket(localAddress);
-				_socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, localAddress.GetAddressBytes());
-				_socket.SendTo(VSDiscoverParser.makeMsgSearch(), new IPEndPoint(MULTICAST_ADDRESS, DISCOVER_PORT));
+				SendToGroup(_socket, VSDiscoverParser.makeMsgSearch(), localAddress);
 				StartReceive(false);
 			}
 			catch (SocketException)
@@ -64,8 +63,8 @@ namespace Toolkit.DeviceManager
 				UInt32 dw = ((UInt32)addrBytes[0] << 24) + ((UInt32)addrBytes[1] << 16) + ((UInt32)addrBytes[2] << 8) + (UInt32)addrBytes[3];
 				for (int i = 0; i < nIPNum; i++, dw++)
 				{
-					string strIP = String.Format("{0}.{1}.{2}.{3}", (dw >> 24) & 0xFF, (dw >> 16) & 0xFF, (dw >> 8) & 0xFF, dw & 0xFF);
-					_socket.SendTo(bufSend, new IPEndPoint(IPAddress.Parse(strIP), DISCOVER_PORT));
+					IPAddress address = new IPAddress(new byte[] { (byte)(dw >> 24), (byte)(dw >> 16), (byte)(dw >> 8), (byte)dw });
+					_socket.SendTo(bufSend, new IPEndPoint(address, DISCOVER_PORT));
 				}
 				StartReceive(true);
 			}
@@ -162,7 +161,7 @@ namespace Toolkit.DeviceManager
 			dev.MAC = ReadString(jd, "mac");
 			dev.SubnetMask = ReadString(ipv4, "SubnetMask");
 			dev.Gateway = ReadString(ipv4, "DefaultGateway");
-			dev.DhcpEnable = ipv4["DhcpEnable"] != null && ipv4["DhcpEnable"].GetJsonType() == JsonType.Boolean && ipv4["DhcpEnable"].ValueAsBoolean();
+			dev.DhcpEnable = ReadBool(ipv4, "DhcpEnable");
 			dev.Port = ReadInt(info, "Port");
 			dev.HttpPort = ReadInt(info, "HttpPort");
 			dev.SerialNo = ReadString(info, "SerialNo");
@@ -214,7 +213,7 @@ namespace Toolkit.DeviceManager
 						JsonData jd = ParseJson(strMsg);
 						if (jd == null || ReadString(jd, "method") != method || ReadString(jd, "mac").ToLower() != mac.ToLower())
 							continue;
-						if (jd["result"] == null || jd["result"].GetJsonType() != JsonType.Boolean || !jd["result"].ValueAsBoolean())
+						if (!ReadBool(jd, "result"))
 						{
 							msg = strRefused;
 							return null;
@@ -242,14 +241,22 @@ namespace Toolkit.DeviceManager
 						continue;
 					try
 					{
-						socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, ip.Address.GetAddressBytes());
-						socket.SendTo(bufSend, new IPEndPoint(MULTICAST_ADDRESS, DISCOVER_PORT));
+						SendToGroup(socket, bufSend, ip.Address);
 					}
 					catch (SocketException)
 					{
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// To the multicast group through the adapter with that address.
+		/// </summary>
+		static void SendToGroup(Socket socket, byte[] bufSend, IPAddress localAddress)
+		{
+			socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, localAddress.GetAddressBytes());
+			socket.SendTo(bufSend, new IPEndPoint(MULTICAST_ADDRESS, DISCOVER_PORT));
 		}
 
 		/// <summary>
@@ -284,7 +291,7 @@ namespace Toolkit.DeviceManager
 		}
 
 		/// <summary>
-		/// A missing or mistyped field reads as "" or 0.
+		/// A missing or mistyped field reads as "", 0 or false.
 		/// </summary>
 		static string ReadString(JsonData jd, string key)
 		{
@@ -297,6 +304,10 @@ namespace Toolkit.DeviceManager
 			if (jd == null || jd[key] == null || jd[key].GetJsonType() != JsonType.Int)
 				return 0;
 			return jd[key].ValueAsInt();
+		}
+		static bool ReadBool(JsonData jd, string key)
+		{
+			return jd != null && jd[key] != null && jd[key].GetJsonType() == JsonType.Boolean && jd[key].ValueAsBoolean();
 		}
 	}
 }
