@@ -56,6 +56,10 @@ namespace DeviceStandIn
         Socket _udpMulticast = null;
         TcpListener _tcp = null;
         bool _bStop = false;
+        // 正在监听的地址和 HTTP 端口; 接受 setConfig 后迁到新的
+        string _strListenIP = "";
+        int _nListenPort = 0;
+        bool _bMove = false;
         // 网页登录: 本次的随机数和会话
         string _strRandom = "";
         string _strSession = "";
@@ -75,17 +79,43 @@ namespace DeviceStandIn
         /// <summary>
         /// Binds the discovery port on IP and joins the multicast group on that address's
         /// interface where the system lets it; listens on HttpPort (0: a free port, then
-        /// reported as HttpPort).
+        /// reported as HttpPort). Called again, it moves there: the old sockets close once the
+        /// new ones are bound, and stay where one cannot be.
         /// </summary>
         public void Start()
         {
             IPAddress address = IPAddress.Parse(IP);
-            _tcp = new TcpListener(address, HttpPort);
-            _tcp.Start();
-            HttpPort = ((IPEndPoint)_tcp.LocalEndpoint).Port;
-            StartThread(ThreadTcp, null);
-            _udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            _udp.Bind(new IPEndPoint(address, DeviceDiscover.DISCOVER_PORT));
+            TcpListener tcp = new TcpListener(address, HttpPort);
+            tcp.Start();
+            Socket udp = null;
+            if (IP != _strListenIP)
+            {
+                udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                try
+                {
+                    udp.Bind(new IPEndPoint(address, DeviceDiscover.DISCOVER_PORT));
+                }
+                catch (SocketException)
+                {
+                    udp.Close();
+                    tcp.Stop();
+                    throw;
+                }
+            }
+            if (_tcp != null)
+                _tcp.Stop();
+            _tcp = tcp;
+            HttpPort = _nListenPort = ((IPEndPoint)_tcp.LocalEndpoint).Port;
+            StartThread(ThreadTcp, _tcp);
+            if (udp == null)
+                return;
+            if (_udp != null)
+                _udp.Close();
+            if (_udpMulticast != null)
+                _udpMulticast.Close();
+            _udp = udp;
+            _udpMulticast = null;
+            _strListenIP = IP;
             StartThread(ThreadUdp, _udp);
             try
             {
@@ -113,13 +143,40 @@ namespace DeviceStandIn
 
         public void Dispose()
         {
-            _bStop = true;
-            if (_udp != null)
-                _udp.Close();
-            if (_udpMulticast != null)
-                _udpMulticast.Close();
-            if (_tcp != null)
-                _tcp.Stop();
+            // 与 Move 互斥: 停止后不再迁移
+            lock (this)
+            {
+                _bStop = true;
+                if (_udp != null)
+                    _udp.Close();
+                if (_udpMulticast != null)
+                    _udpMulticast.Close();
+                if (_tcp != null)
+                    _tcp.Stop();
+            }
+        }
+
+        /// <summary>
+        /// After the reply to an accepted setConfig: listens on the new IP and HttpPort.
+        /// </summary>
+        void Move()
+        {
+            lock (this)
+            {
+                if (!_bMove || _bStop)
+                    return;
+                _bMove = false;
+                if (IP == _strListenIP && HttpPort == _nListenPort)
+                    return;
+                try
+                {
+                    Start();
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Cannot listen on " + IP + ":" + HttpPort + ", stays on " + _strListenIP + ":" + _nListenPort + ": " + e.Message);
+                }
+            }
         }
 
         static void StartThread(ParameterizedThreadStart start, object state)
@@ -133,7 +190,8 @@ namespace DeviceStandIn
         {
             Socket socket = (Socket)state;
             byte[] buf = new byte[8192];
-            while (!_bStop)
+            // 套接字关闭或迁走后结束
+            while (!_bStop && (socket == _udp || socket == _udpMulticast))
             {
                 EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
                 int nLen;
@@ -160,16 +218,18 @@ namespace DeviceStandIn
                     {
                     }
                 }
+                Move();
             }
         }
 
         void ThreadTcp(object state)
         {
-            while (!_bStop)
+            TcpListener tcp = (TcpListener)state;
+            while (!_bStop && tcp == _tcp)
             {
                 try
                 {
-                    StartThread(ServeTcp, _tcp.AcceptTcpClient());
+                    StartThread(ServeTcp, tcp.AcceptTcpClient());
                 }
                 catch (Exception)
                 {
@@ -384,6 +444,7 @@ namespace DeviceStandIn
                             Gateway = ipv4["DefaultGateway"].ValueAsString();
                             DhcpEnable = ipv4["DhcpEnable"].ValueAsBoolean();
                         }
+                        _bMove = true;
                         return Reply(method, true, null, null);
                     }
                     if (method == "VSDiscover.getEncryptString")

@@ -98,10 +98,14 @@ namespace Toolkit.Tests
             Assert.False(ModifyIP(ipc, "pass-a", "127.0.0.12", out msg));
             Assert.Equal("Timeout", msg);
 
+            // the NVR now answers at its new address
+            ConfigDeviceDiscover.Param param = new ConfigDeviceDiscover.Param { bMulticast = false, bUnicast = true, strIPStart = "127.0.0.2", nIPNum = 12 };
+            Assert.True(ConfigDeviceDiscover.Instance.SetConfig(param, out msg), msg);
             List<IDevice> list = Search(2);
             IDevice nvrAfter = list.Single(d => d.MAC == _nvr.MAC);
             Assert.Equal(("127.0.0.13", "255.255.0.0", 8088), (nvrAfter.IP, nvrAfter.SubnetMask, nvrAfter.HttpPort));
             Assert.Equal("127.0.0.2", list.Single(d => d.MAC == _ipc.MAC).IP);
+            Assert.True(ModifyIP(DeviceManager.DeviceManager.Instance.getDevice(_nvr.MAC), "pass-b", "127.0.0.3", out msg), msg);
         }
 
         [Fact]
