@@ -75,7 +75,14 @@ namespace Toolkit.Tests
         [Fact]
         public void RangeSearchListsBothDevicesInArrivalOrder()
         {
+            List<IDevice> listCleared = null;
+            DeviceManager.DeviceManager.DeviceUpdateEventHandler handler = list => listCleared = listCleared ?? list;
+            DeviceManager.DeviceManager.Instance.DeviceUpdate += handler;
             List<IDevice> list = Search(2);
+            DeviceManager.DeviceManager.Instance.DeviceUpdate -= handler;
+
+            // the list handed to the window at the start stays as it was handed
+            Assert.Empty(listCleared);
 
             Assert.Equal(new[] { 1, 2 }, list.Select(d => d.ID));
             Assert.All(list, d => Assert.True(d.IsUnicast));

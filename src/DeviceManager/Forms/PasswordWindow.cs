@@ -44,6 +44,8 @@ namespace DeviceManager.Forms
             _timer100ms.Interval = new TimeSpan(0, 0, 0, 0, 100);
             _timer100ms.Tick += new EventHandler(_timer100ms_Tick);
             _timer100ms.Start();
+            // A running DispatcherTimer keeps the window alive, so it stops with the window.
+            this.Closed += new EventHandler(delegate { _timer100ms.Stop(); });
         }
         #endregion
 

@@ -152,8 +152,9 @@ namespace DeviceManager.Forms
                     txtKey.Text = strKey;
                 }
             }
-            catch
+            catch (Exception)
             {
+                MsgBox.Show(LocalizationManager.Instance.GetTranslatorText("Import Fail"), LocalizationManager.Instance.GetTranslatorText("Information"), true, this);
             }
             finally
             {

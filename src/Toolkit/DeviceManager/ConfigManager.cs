@@ -128,13 +128,15 @@ namespace Toolkit.DeviceManager
                 }
 
                 // 写文件
-                FileStream fs = new FileStream(path, FileMode.Create);
-                StreamWriter sw = new StreamWriter(fs);
+                using (FileStream fs = new FileStream(path, FileMode.Create))
+                {
+                    StreamWriter sw = new StreamWriter(fs);
 
-                sw.Write(output);
-                sw.Flush();
-                sw.Close();
-                fs.Close();
+                    sw.Write(output);
+                    sw.Flush();
+                    sw.Close();
+                    fs.Close();
+                }
 
                 return true;
             }
@@ -347,9 +349,7 @@ namespace Toolkit.DeviceManager
                     return false;
                 }
                 // 写数据文件
-                writeFile(m_firstFilePath, m_configAll);
-
-                return true;
+                return writeFile(m_firstFilePath, m_configAll);
             }
            
         }

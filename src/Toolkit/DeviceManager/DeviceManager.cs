@@ -85,10 +85,13 @@ namespace Toolkit.DeviceManager
 				if (_deviceList == null || _deviceList.Count <= 0)
 					return nRe;
 
-				foreach (IDevice dev in _deviceList)
+				lock (_deviceList)
 				{
-					if (dev.Selected)
-						nRe++;
+					foreach (IDevice dev in _deviceList)
+					{
+						if (dev.Selected)
+							nRe++;
+					}
 				}
 				return nRe;
 			}
@@ -102,14 +105,17 @@ namespace Toolkit.DeviceManager
 					return false;
 
 				bool bRe = true;
-				foreach (IDevice dev in _deviceList)
+				lock (_deviceList)
 				{
-					// Only rows that pass the current text filter count, so hidden unselected rows
-					// do not clear "all selected".
-					if (!dev.Selected && Filter(dev))
+					foreach (IDevice dev in _deviceList)
 					{
-						bRe = false;
-						break;
+						// Only rows that pass the current text filter count, so hidden unselected rows
+						// do not clear "all selected".
+						if (!dev.Selected && Filter(dev))
+						{
+							bRe = false;
+							break;
+						}
 					}
 				}
 				return bRe;
@@ -126,12 +132,15 @@ namespace Toolkit.DeviceManager
 			if (string.IsNullOrWhiteSpace(mac))
 				return devRe;
 
-			foreach (IDevice dev in _deviceList)
+			lock (_deviceList)
 			{
-				if (dev.MAC.ToLower() == mac.ToLower())
+				foreach (IDevice dev in _deviceList)
 				{
-					devRe = ((Device)dev).Clone();
-					break;
+					if (dev.MAC.ToLower() == mac.ToLower())
+					{
+						devRe = ((Device)dev).Clone();
+						break;
+					}
 				}
 			}
 			return devRe;
@@ -139,12 +148,15 @@ namespace Toolkit.DeviceManager
 		public List<Device> getSelectedDevices()
 		{
 			List<Device> listDevice = new List<Device>();
-			foreach (IDevice dev in _deviceList)
+			lock (_deviceList)
 			{
-				if (dev.Selected)
+				foreach (IDevice dev in _deviceList)
 				{
-					Device d = ((Device)dev).Clone();
-					listDevice.Add(d);
+					if (dev.Selected)
+					{
+						Device d = ((Device)dev).Clone();
+						listDevice.Add(d);
+					}
 				}
 			}
 			return listDevice;
@@ -188,29 +200,32 @@ namespace Toolkit.DeviceManager
 
 			// "All" and "Filter" are reserved keys, not MACs; "Filter" applies only to rows
 			// passing TextFilter.
-			if (mac == "All")
+			lock (_deviceList)
 			{
-				foreach (IDevice dev in _deviceList)
+				if (mac == "All")
 				{
-					dev.Selected = bSelect;
-				}
-			}
-			else if (mac == "Filter")
-			{
-				foreach (IDevice dev in _deviceList)
-				{
-					if (Filter(dev))
-						dev.Selected = bSelect;
-				}
-			}
-			else
-			{
-				foreach (IDevice dev in _deviceList)
-				{
-					if (dev.MAC.ToLower() == mac.ToLower())
+					foreach (IDevice dev in _deviceList)
 					{
 						dev.Selected = bSelect;
-						break;
+					}
+				}
+				else if (mac == "Filter")
+				{
+					foreach (IDevice dev in _deviceList)
+					{
+						if (Filter(dev))
+							dev.Selected = bSelect;
+					}
+				}
+				else
+				{
+					foreach (IDevice dev in _deviceList)
+					{
+						if (dev.MAC.ToLower() == mac.ToLower())
+						{
+							dev.Selected = bSelect;
+							break;
+						}
 					}
 				}
 			}
@@ -224,49 +239,52 @@ namespace Toolkit.DeviceManager
 
 			// "All", "Selected" and "UnSelected" are reserved keys; any other string is a
 			// case-insensitive MAC lookup.
-			if (mac == "All")
+			lock (_deviceList)
 			{
-				foreach (IDevice dev in _deviceList)
+				if (mac == "All")
 				{
-					dev.OptResult = rst;
-					dev.OptProgress = progress;
-					dev.OptMessage = msg;
-				}
-			}
-			else if (mac == "Selected")
-			{
-				foreach (IDevice dev in _deviceList)
-				{
-					if (dev.Selected)
+					foreach (IDevice dev in _deviceList)
 					{
 						dev.OptResult = rst;
 						dev.OptProgress = progress;
 						dev.OptMessage = msg;
 					}
 				}
-			}
-			else if (mac == "UnSelected")
-			{
-				foreach (IDevice dev in _deviceList)
+				else if (mac == "Selected")
 				{
-					if (!dev.Selected)
+					foreach (IDevice dev in _deviceList)
 					{
-						dev.OptResult = rst;
-						dev.OptProgress = progress;
-						dev.OptMessage = msg;
+						if (dev.Selected)
+						{
+							dev.OptResult = rst;
+							dev.OptProgress = progress;
+							dev.OptMessage = msg;
+						}
 					}
 				}
-			}
-			else
-			{
-				foreach (IDevice dev in _deviceList)
+				else if (mac == "UnSelected")
 				{
-					if (dev.MAC.ToLower() == mac.ToLower())
+					foreach (IDevice dev in _deviceList)
 					{
-						dev.OptResult = rst;
-						dev.OptProgress = progress;
-						dev.OptMessage = msg;
-						break;
+						if (!dev.Selected)
+						{
+							dev.OptResult = rst;
+							dev.OptProgress = progress;
+							dev.OptMessage = msg;
+						}
+					}
+				}
+				else
+				{
+					foreach (IDevice dev in _deviceList)
+					{
+						if (dev.MAC.ToLower() == mac.ToLower())
+						{
+							dev.OptResult = rst;
+							dev.OptProgress = progress;
+							dev.OptMessage = msg;
+							break;
+						}
 					}
 				}
 			}
@@ -363,16 +381,25 @@ namespace Toolkit.DeviceManager
 		{
 			if (string.IsNullOrWhiteSpace(TextFilter))
 			{
+				// A copy, so the search thread does not change the list the window shows.
+				List<IDevice> listAll;
+				lock (_deviceList)
+				{
+					listAll = new List<IDevice>(_deviceList);
+				}
 				if (DeviceUpdate != null)
-					DeviceUpdate(_deviceList);
+					DeviceUpdate(listAll);
 			}
 			else
 			{
 				List<IDevice> listFilter = new List<IDevice>();
-				foreach (IDevice dev in _deviceList)
+				lock (_deviceList)
 				{
-					if (Filter(dev))
-						listFilter.Add(dev);
+					foreach (IDevice dev in _deviceList)
+					{
+						if (Filter(dev))
+							listFilter.Add(dev);
+					}
 				}
 				if (DeviceUpdate != null)
 					DeviceUpdate(listFilter);
@@ -406,9 +433,12 @@ namespace Toolkit.DeviceManager
 				if (DeviceReadyUpdate != null)
 					DeviceReadyUpdate();
 				
-				foreach (IDevice dev in listAdd)
+				lock (_deviceList)
 				{
-					_deviceList.Add(dev);
+					foreach (IDevice dev in listAdd)
+					{
+						_deviceList.Add(dev);
+					}
 				}
 				DoDeviceUpdate();
 			}
@@ -434,7 +464,10 @@ namespace Toolkit.DeviceManager
 					DeviceReadyUpdate();
 				// Each search starts from an empty list; listeners are told before and after it is
 				// cleared.
-				_deviceList.Clear();
+				lock (_deviceList)
+				{
+					_deviceList.Clear();
+				}
 				DoDeviceUpdate();
 
 				DeviceDiscover.DeviceUpdateEventHandler fun = new DeviceDiscover.DeviceUpdateEventHandler(deviceUpdateEventHandler);

@@ -156,10 +156,11 @@ namespace Toolkit.DeviceManager
                 ImageBrush b = new ImageBrush(sel);
                 b.Stretch = Stretch.Fill;
                 b.ViewboxUnits = IsClip ? BrushMappingMode.Absolute : BrushMappingMode.RelativeToBoundingBox;
+                // A button disabled in markup shows the disabled frame 3 from the start.
                 if (IsClip)
-                    b.Viewbox = GetViewbox(0);
+                    b.Viewbox = GetViewbox(this.IsEnabled ? 0 : 3);
                 else
-                    b.Viewbox = new Rect(0, 0, 1 / 5.0, 1);
+                    b.Viewbox = new Rect(this.IsEnabled ? 0 : 3 / 5.0, 0, 1 / 5.0, 1);
 
                 this.Background = b;
             }

@@ -7,7 +7,7 @@ namespace Toolkit.DeviceManager
 {
 	/// <summary>
 	/// Language files are "lang*.ini" in the working directory, each holding "key=value" lines in
-	/// UTF-8.
+	/// UTF-8, with or without a byte order mark.
 	/// </summary>
 	public class LocalizationManager
 	{
@@ -55,7 +55,7 @@ namespace Toolkit.DeviceManager
 					fs = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read);
 					byte[] buf = new byte[fs.Length];
 					fs.Read(buf, 0, buf.Length);
-					string strText = Encoding.UTF8.GetString(buf);//解决换行符不是\r\n
+					string strText = Encoding.UTF8.GetString(buf).TrimStart('\uFEFF');//解决换行符不是\r\n
 					strText = strText.Replace("\r\n", "\n");//避免再处理'\r'
 					string[] sLineSplit = strText.Split('\n');
 					if (sLineSplit != null)
@@ -119,7 +119,7 @@ namespace Toolkit.DeviceManager
 				fs = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read);
 				byte[] buf = new byte[fs.Length];
 				fs.Read(buf, 0, buf.Length);
-				string strText = Encoding.UTF8.GetString(buf);//解决换行符不是\r\n
+				string strText = Encoding.UTF8.GetString(buf).TrimStart('\uFEFF');//解决换行符不是\r\n
 				strText = strText.Replace("\r\n", "\n");//避免再处理'\r'
 				string[] sLineSplit = strText.Split('\n');
 				if (sLineSplit != null)
@@ -137,9 +137,8 @@ namespace Toolkit.DeviceManager
 
 							string strName = sLineSplit[i].Substring(0, nSplit);
 							string strValue = sLineSplit[i].Substring(nSplit + 1, sLineSplit[i].Length - nSplit - 1);
-							// A duplicate key throws here and ends loading, keeping only the
-							// entries added before it; the catch hides the error.
-							this._dictTranslator.Add(strName, strValue);
+							// A repeated key takes the value of its last line.
+							this._dictTranslator[strName] = strValue;
 						}
 					}
 				}

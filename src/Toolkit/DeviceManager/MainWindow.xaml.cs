@@ -426,8 +426,14 @@ namespace Toolkit.DeviceManager
         }
         private void _bgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Raises an exception here if DoWork threw, because e.Result then cannot be read. Only
+            // If DoWork threw, e.Result cannot be read; the error is shown instead. Otherwise only
             // queryDeviceModel shows a message box at the end.
+            if (e.Error != null)
+            {
+                _bgWorkerOptName = "null";
+                MsgBox.Show(e.Error.Message, T("Information"), true, this);
+                return;
+            }
             BgResult resut = (BgResult)e.Result;
 
             if(resut.optName == "batchModifyIP")

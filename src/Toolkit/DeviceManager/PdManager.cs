@@ -232,8 +232,8 @@ namespace Toolkit.DeviceManager
                 // of a rounded estimate.
                 _lstConvertIris = iris;
                 // Integer division rounds down; e.g. raw 0..100 to checked 0..10 turns 57 into 5.
-                // Equal v0 and v1 divide by zero.
-                iris = CHECKED_IRIS_MAX + (CHECKED_IRIS_MIN - CHECKED_IRIS_MAX) * (iris - IRIS_MAX) / (IRIS_MIN - IRIS_MAX);
+                // Equal v0 and v1 give v0 of the other range.
+                iris = CHECKED_IRIS_MAX + (CHECKED_IRIS_MIN - CHECKED_IRIS_MAX) * (iris - IRIS_MAX) / Math.Max(IRIS_MIN - IRIS_MAX, 1);
                 return iris;
             }
             else
@@ -247,10 +247,10 @@ namespace Toolkit.DeviceManager
                 {
                     return _lstConvertIris;
                 }
-                int iris_re = IRIS_MAX + (IRIS_MIN - IRIS_MAX) * (iris - CHECKED_IRIS_MAX) / (CHECKED_IRIS_MIN - CHECKED_IRIS_MAX);
+                int iris_re = IRIS_MAX + (IRIS_MIN - IRIS_MAX) * (iris - CHECKED_IRIS_MAX) / Math.Max(CHECKED_IRIS_MIN - CHECKED_IRIS_MAX, 1);
                 // Remainder of the same product; past half the divisor the result rounds up, e.g.
                 // checked 5 of 0..10 back to 0..100 yields 50.
-                int mod = (IRIS_MIN - IRIS_MAX) * (iris - CHECKED_IRIS_MAX) % (CHECKED_IRIS_MIN - CHECKED_IRIS_MAX);
+                int mod = (IRIS_MIN - IRIS_MAX) * (iris - CHECKED_IRIS_MAX) % Math.Max(CHECKED_IRIS_MIN - CHECKED_IRIS_MAX, 1);
                 if (mod > (CHECKED_IRIS_MIN - CHECKED_IRIS_MAX) / 2)
                 {
                     iris_re++;
