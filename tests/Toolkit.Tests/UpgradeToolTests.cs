@@ -71,7 +71,7 @@ namespace Toolkit.Tests
             Assert.True(worker.StartUpgrade(_ipc.IP, _ipc.HttpPort, "admin", strPassword, true, firmware));
             UpgradeResult result = WaitEnd(worker);
 
-            Assert.Equal((UpgradeResult.UpgradeState.Success, 100), (result.State, result.Process));
+            Assert.Equal((UpgradeResult.UpgradeState.Success, 100), (result.State, result.Progress));
             Assert.Equal(firmware, _ipc.Firmware);
         }
 

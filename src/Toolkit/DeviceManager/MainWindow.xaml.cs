@@ -353,7 +353,7 @@ namespace Toolkit.DeviceManager
                         }
                         else if(upgradeWorker.UpgradeResult.State == UpgradeResult.UpgradeState.Running)
                         {
-                            DeviceManager.Instance.SetOptResult(upgradeWorker.Tag, OptResultType.Progress, upgradeWorker.UpgradeResult.Description, upgradeWorker.UpgradeResult.Process);
+                            DeviceManager.Instance.SetOptResult(upgradeWorker.Tag, OptResultType.Progress, upgradeWorker.UpgradeResult.Description, upgradeWorker.UpgradeResult.Progress);
                         }
                         else if (upgradeWorker.UpgradeResult.State == UpgradeResult.UpgradeState.Success)
                         {
@@ -997,13 +997,13 @@ namespace Toolkit.DeviceManager
 
         private void ProgressBar_MouseEnter(object sender, MouseEventArgs e)
         {
-            ProgressBar processBar = (ProgressBar)sender;
+            ProgressBar progressBar = (ProgressBar)sender;
             // Goes up two levels from the bar, past the Grid to the cell's ContentPresenter, to
             // reach the bound Device. This depends on the layout of OperationCellTemplate.
-            DependencyObject parent = System.Windows.Media.VisualTreeHelper.GetParent(processBar);
+            DependencyObject parent = System.Windows.Media.VisualTreeHelper.GetParent(progressBar);
             DependencyObject pparent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
             Device dev = (Device)((ContentPresenter)(pparent)).Content;
-            processBar.ToolTip = LocalizationManager.Instance.GetTranslatorText(dev.OptMessage);
+            progressBar.ToolTip = LocalizationManager.Instance.GetTranslatorText(dev.OptMessage);
         }
 
         private void _DeviceUpdate(List<IDevice> listDevice)

@@ -28,7 +28,7 @@ namespace Toolkit.UpgradeTool
         /// <summary>
         /// Progress as a percentage from 0 to 100; the setter does not clamp the value.
         /// </summary>
-        private int _process = 0;           // 0 -- 100
+        private int _progress = 0;          // 0 -- 100
         private int _useMillSecond = 0;
 
         // 构造函数
@@ -44,7 +44,7 @@ namespace Toolkit.UpgradeTool
         {
             _state = UpgradeState.None;
             _description = "";
-            _process = 0;
+            _progress = 0;
             _useMillSecond = 0;
         }
 
@@ -60,10 +60,10 @@ namespace Toolkit.UpgradeTool
             set { _description = value; }
         }
 
-        public int Process
+        public int Progress
         {
-            get { return _process; }
-            set { _process = value; }
+            get { return _progress; }
+            set { _progress = value; }
         }
         public int UseMillSecond
         {

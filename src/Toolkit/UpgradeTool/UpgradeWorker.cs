@@ -78,7 +78,7 @@ namespace Toolkit.UpgradeTool
             // State goes last, since the caller reads the rest once it is no longer Running.
             if (strFail == null)
             {
-                UpgradeResult.Process = 100;
+                UpgradeResult.Progress = 100;
                 UpgradeResult.Description = "Upgrade success";
                 UpgradeResult.State = UpgradeResult.UpgradeState.Success;
             }
@@ -121,7 +121,7 @@ namespace Toolkit.UpgradeTool
                     if (Exchange(stream, DVRIP.Upgrade(flag, _firmware.Length, _firmware, nSent, nSize)) != RESULT_OK)
                         return "Device refused the firmware";
                     nSent += nSize;
-                    UpgradeResult.Process = (int)(nSent * 100L / _firmware.Length);
+                    UpgradeResult.Progress = (int)(nSent * 100L / _firmware.Length);
                 } while (flag != DVRIP.UpgradeFlag.End);
                 return null;
             }
