@@ -459,7 +459,7 @@ namespace Toolkit.DeviceManager
 
         //------------------------------------------------------------------ 模版配置处理 ---------------
         // 获得模版配置表   
-        public static bool geTempletConfig(string path, string name, out JsonData table)
+        public static bool getTempletConfig(string path, string name, out JsonData table)
         {
             JsonData jsonTable = null;
             // 读取JSON表文件

@@ -63,7 +63,7 @@ namespace Toolkit.DeviceManager
 
 			_abortFlag = false;
 
-			_thread = new Thread(new ThreadStart(ThreadPro));
+			_thread = new Thread(new ThreadStart(ThreadProc));
 			// Background thread, so it does not keep the process alive while it blocks in WaitOne
 			// between searches.
 			_thread.IsBackground = true;//如果没有这一句 即使主程序被关闭 但是这个线程仍然会继续运行 直到调用了startEvent.Set方法
@@ -304,7 +304,7 @@ namespace Toolkit.DeviceManager
 		/// Uppercase hex MD5 of the text in the system default code page, so non-ASCII input hashes
 		/// differently per locale.
 		/// </summary>
-		private static String CaleMD5(String str)
+		private static String CalcMD5(String str)
 		{
 			MD5 md5 = new MD5CryptoServiceProvider();
 			byte[] inputBytes = Encoding.Default.GetBytes(str);
@@ -319,7 +319,7 @@ namespace Toolkit.DeviceManager
 
 			// Hashes "username:realm:password"; an empty username or password gives an empty
 			// string instead of a hash.
-			strOut = CaleMD5(username + ":" + realm + ":" + password);
+			strOut = CalcMD5(username + ":" + realm + ":" + password);
 			return strOut;
 		}
 		public static String GetSuperencipherment(string strText)
@@ -444,7 +444,7 @@ namespace Toolkit.DeviceManager
 			}
 		}
 
-		void ThreadPro()
+		void ThreadProc()
 		{
 			while (true)
 			{

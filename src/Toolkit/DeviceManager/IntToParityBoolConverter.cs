@@ -11,13 +11,13 @@ namespace Toolkit.DeviceManager
 	{
 		#region IValueConverter 成员
 
-		public object Convert(object value, Type targertType, object parameter, System.Globalization.CultureInfo culture)
+		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			var val = (int)value;
 			return val % 2 == 0;
 		}
 
-		public object ConvertBack(object value, Type targertType, object parameter, System.Globalization.CultureInfo culture)
+		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			throw new NotSupportedException();
 		}

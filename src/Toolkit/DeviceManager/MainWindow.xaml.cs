@@ -318,8 +318,7 @@ namespace Toolkit.DeviceManager
                             upgradeWorker.Tag = dev.MAC;
 
                             string strAuthID = "Login to " + dev.SerialNo;
-                            string strUpdataPassword = VSWebClient.EncryptAuthorization(strUsername, strPassword, strAuthID, "");
-                            string strEncryptionPassword = strUpdataPassword;
+                            string strEncryptionPassword = VSWebClient.EncryptAuthorization(strUsername, strPassword, strAuthID, "");
                             bool bMd5Encrypt = true;
                             // NVR devices get the plain password with MD5 turned off. Other
                             // devices get the value from VSWebClient.EncryptAuthorization with MD5
@@ -434,19 +433,19 @@ namespace Toolkit.DeviceManager
                 MsgBox.Show(e.Error.Message, T("Information"), true, this);
                 return;
             }
-            BgResult resut = (BgResult)e.Result;
+            BgResult result = (BgResult)e.Result;
 
-            if(resut.optName == "batchModifyIP")
+            if(result.optName == "batchModifyIP")
             {
             }
-            else if (resut.optName == "batchUpgrade")
+            else if (result.optName == "batchUpgrade")
             {
             }
-            else if (resut.optName == "queryDeviceModel")
+            else if (result.optName == "queryDeviceModel")
             {
-                string strMsg = resut.strMsg;
+                string strMsg = result.strMsg;
 
-                if (resut.isSuccess)
+                if (result.isSuccess)
                 {
                     MsgBox.Show(strMsg, T("Information"), false, "/DeviceManager;component/Images/ok.png", this);
                 }

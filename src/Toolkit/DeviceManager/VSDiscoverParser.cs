@@ -383,11 +383,11 @@ namespace Toolkit.DeviceManager
         /// </summary>
         /// <param name="bytes"></param>
         /// <param name="startIndex"></param>
-        /// <param name="strcutType"></param>
+        /// <param name="structType"></param>
         /// <returns></returns>
-        public static object BytesToStruct( byte[] bytes ,int startIndex, Type strcutType )
+        public static object BytesToStruct( byte[] bytes ,int startIndex, Type structType )
         {
-            int size = Marshal.SizeOf(strcutType);
+            int size = Marshal.SizeOf(structType);
             IntPtr buffer = Marshal.AllocHGlobal(size);
 
             try
@@ -401,7 +401,7 @@ namespace Toolkit.DeviceManager
                 Marshal.Copy(bytes, startIndex, buffer, size);
                
 
-                return Marshal.PtrToStructure(buffer, strcutType);
+                return Marshal.PtrToStructure(buffer, structType);
             }
             catch
             {
