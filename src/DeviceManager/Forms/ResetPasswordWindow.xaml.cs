@@ -173,12 +173,12 @@ namespace DeviceManager.Forms
                 return;
             }
 
-            string strUnion = "";
+            string strReason = "";
             string ip = DeviceInst.IsUnicast ? DeviceInst.IP : "";
-            // On failure, strUnion carries a translation key that explains the reason.
-            if (!Toolkit.DeviceManager.DeviceManager.Instance.ResetPassword(DeviceInst.MAC, txtKey.Text, "", "Default", out strUnion, ip))
+            // On failure, strReason carries a translation key that explains the reason.
+            if (!Toolkit.DeviceManager.DeviceManager.Instance.ResetPassword(DeviceInst.MAC, txtKey.Text, "", "Default", out strReason, ip))
             {
-                string str = LocalizationManager.Instance.GetTranslatorText("Reset password fail") + "，" + LocalizationManager.Instance.GetTranslatorText(strUnion);
+                string str = LocalizationManager.Instance.GetTranslatorText("Reset password fail") + "，" + LocalizationManager.Instance.GetTranslatorText(strReason);
                 MsgBox.Show(str, LocalizationManager.Instance.GetTranslatorText("Information"), true, this);
                 return;
             }

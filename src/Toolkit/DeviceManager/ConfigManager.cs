@@ -274,15 +274,15 @@ namespace Toolkit.DeviceManager
                 return false;
             }
 
-            // b collects any failure, but every name is still restored; the call returns true only
+            // bFail collects any failure, but every name is still restored; the call returns true only
             // if all succeed. exclusive is not read.
-            bool b = false;
+            bool bFail = false;
             for (int i = 0; i < names.Length; ++i)
             {
-                b |= !restore(names[i]);
+                bFail |= !restore(names[i]);
             }
 
-            return (!b);
+            return (!bFail);
         }
 
         // 设置配置表

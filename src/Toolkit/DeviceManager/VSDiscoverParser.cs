@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
 
@@ -294,10 +293,10 @@ namespace Toolkit.DeviceManager
 
                     if (DataLength == 8)
                     {
-                        UInt32 szTmp = BitConverter.ToUInt32(_dataBuffer, 0);
+                        UInt32 headSize = BitConverter.ToUInt32(_dataBuffer, 0);
                         // After eight bytes, a wrong size or tag discards them and the search
                         // starts over from the next byte, resynchronising on a broken stream.
-                        if(szTmp != 32 || !MagicCheck(_dataBuffer, 4))
+                        if(headSize != 32 || !MagicCheck(_dataBuffer, 4))
                         {
                             DataLength = 0;
                         }
@@ -309,20 +308,18 @@ namespace Toolkit.DeviceManager
 
                     if (DataLength == 32)
                     {
-                        //PacketLen
-                        UInt32 v1 = BitConverter.ToUInt32(_dataBuffer, 16);
-                        //MessageLen
-                        UInt32 v2 = BitConverter.ToUInt32(_dataBuffer, 24);
+                        UInt32 packetLen = BitConverter.ToUInt32(_dataBuffer, 16);
+                        UInt32 headMessageLen = BitConverter.ToUInt32(_dataBuffer, 24);
                         // Frames with mismatched or zero lengths, or with a body that would not
                         // fit the buffer (for example MessageLen 8161 gives 8193 > 8192), are
                         // dropped.
-                        if (!(v1 == v2 && v2 != 0) || v2 + 32 > _dataBuffer.Length)
+                        if (!(packetLen == headMessageLen && headMessageLen != 0) || headMessageLen + 32 > _dataBuffer.Length)
                         {
                             DataLength = 0;
                         }
                         else
                         {
-                            messageLen = v2;
+                            messageLen = headMessageLen;
                         }
                     }
                 }
@@ -331,8 +328,7 @@ namespace Toolkit.DeviceManager
                     _dataBuffer[DataLength++] = data[i];
                     if (DataLength == messageLen + 32)
                     {
-                        string tmp = Encoding.ASCII.GetString(_dataBuffer, 32, (int)messageLen);
-                        messages.Add(tmp);
+                        messages.Add(Encoding.ASCII.GetString(_dataBuffer, 32, (int)messageLen));
 						// Reset after each message so the next byte begins a new header; several
 						// frames in one chunk each produce a message.
 						DataLength = 0;
@@ -393,7 +389,7 @@ namespace Toolkit.DeviceManager
             try
             {
                 //长度如果大于bytes剩余长度会出现指向错误的指针
-                if (bytes == null || size > bytes.Count()-startIndex)
+                if (bytes == null || size > bytes.Length-startIndex)
                 {
                        return null;
                 }

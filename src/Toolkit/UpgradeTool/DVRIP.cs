@@ -78,18 +78,18 @@ namespace Toolkit.UpgradeTool
 
             //消息头/cmd部分
             bData[0] = 0xc7;
-            UInt32 buf2 = (UInt32)size;
-            bData[4] = Convert.ToByte(buf2 & 0xff);
-            bData[5] = Convert.ToByte((buf2 >> 8) & 0xff);
-            bData[6] = Convert.ToByte((buf2 >> 16) & 0xff);
-            bData[7] = Convert.ToByte((buf2 >> 24) & 0xff);
+            UInt32 uiSize = (UInt32)size;
+            bData[4] = Convert.ToByte(uiSize & 0xff);
+            bData[5] = Convert.ToByte((uiSize >> 8) & 0xff);
+            bData[6] = Convert.ToByte((uiSize >> 16) & 0xff);
+            bData[7] = Convert.ToByte((uiSize >> 24) & 0xff);
             bData[9] = 0x00;
 
-            UInt32 buf3 = (UInt32)totalLen;
-            bData[28] = Convert.ToByte(buf3 & 0xff);
-            bData[29] = Convert.ToByte((buf3 >> 8) & 0xff);
-            bData[30] = Convert.ToByte((buf3 >> 16) & 0xff);
-            bData[31] = Convert.ToByte((buf3 >> 24) & 0xff);
+            UInt32 uiTotalLen = (UInt32)totalLen;
+            bData[28] = Convert.ToByte(uiTotalLen & 0xff);
+            bData[29] = Convert.ToByte((uiTotalLen >> 8) & 0xff);
+            bData[30] = Convert.ToByte((uiTotalLen >> 16) & 0xff);
+            bData[31] = Convert.ToByte((uiTotalLen >> 24) & 0xff);
             bData[25] = 0x00;
 
             // Start and End packets carry a zero-padded 6-byte tag at offset 10. Byte 24 is 1 for

@@ -23,20 +23,20 @@ namespace Toolkit.UpgradeTool
                 return null;
             }
             byte[] buffer = null;
-            byte[] buffer2 = null;
-            int offset = 0;
+            byte[] image = null;
+            int readLength = 0;
             FileStream stream = File.OpenRead(filePath);
             buffer = new byte[stream.Length];
-            offset = stream.Read(buffer, 0, (int)stream.Length);
+            readLength = stream.Read(buffer, 0, (int)stream.Length);
             stream.Close();
 
-            if (offset != buffer.Length)
+            if (readLength != buffer.Length)
             {
                 return null;
             }
             if (type == ImageType.None)
             {
-                buffer2 = buffer;
+                image = buffer;
             }
             else if (type == ImageType.All)
             {
@@ -46,34 +46,34 @@ namespace Toolkit.UpgradeTool
                 }
                 if (buffer[0] == DH_IMG_FILE_HEADER[0] && buffer[1] == DH_IMG_FILE_HEADER[1])
                 {
-                    buffer2 = buffer;
+                    image = buffer;
                 }
                 else
                 {
-                    buffer2 = Decrypt(buffer);
+                    image = Decrypt(buffer);
                 }
                 // After decoding, either header is accepted, but it is then rewritten to "DH" so
                 // the check below always sees "DH".
-                if ((buffer2[0] != DH_IMG_FILE_HEADER[0] || buffer2[1] != DH_IMG_FILE_HEADER[1]) && (buffer2[0] != PK_IMG_FILE_HEADER[0] || buffer2[1] != PK_IMG_FILE_HEADER[1]))
+                if ((image[0] != DH_IMG_FILE_HEADER[0] || image[1] != DH_IMG_FILE_HEADER[1]) && (image[0] != PK_IMG_FILE_HEADER[0] || image[1] != PK_IMG_FILE_HEADER[1]))
                 {
                     return null;
                 }
-                buffer2[0] = DH_IMG_FILE_HEADER[0];
-                buffer2[1] = DH_IMG_FILE_HEADER[1];
+                image[0] = DH_IMG_FILE_HEADER[0];
+                image[1] = DH_IMG_FILE_HEADER[1];
             }
             else
             {
-                buffer2 = Decrypt(buffer);
+                image = Decrypt(buffer);
             }
             if (type == ImageType.DHJM || type == ImageType.All)
             {
-                if (buffer2.Length < DH_IMG_FILE_HEADER.Length || buffer2.Length > 33554432)
+                if (image.Length < DH_IMG_FILE_HEADER.Length || image.Length > 33554432)
                 {
                     return null;
                 }
                 for (int i = 0; i < DH_IMG_FILE_HEADER.Length; i++)
                 {
-                    if (DH_IMG_FILE_HEADER[i] != buffer2[i])
+                    if (DH_IMG_FILE_HEADER[i] != image[i])
                     {
                         return null;
                     }
@@ -81,13 +81,13 @@ namespace Toolkit.UpgradeTool
             }
             else if (type == ImageType.PKJM)
             {
-                if (buffer2.Length < PK_IMG_FILE_HEADER.Length || buffer2.Length > 33554432)
+                if (image.Length < PK_IMG_FILE_HEADER.Length || image.Length > 33554432)
                 {
                     return null;
                 }
                 for (int i = 0; i < PK_IMG_FILE_HEADER.Length; i++)
                 {
-                    if (PK_IMG_FILE_HEADER[i] != buffer2[i])
+                    if (PK_IMG_FILE_HEADER[i] != image[i])
                     {
                         return null;
                     }
@@ -98,7 +98,7 @@ namespace Toolkit.UpgradeTool
                 return null;
             }
 
-            return buffer2;
+            return image;
         }
 
         /// <summary>
@@ -107,17 +107,17 @@ namespace Toolkit.UpgradeTool
         /// </summary>
         private static byte[] Decrypt( byte[] data)
         {
-            byte num = 0;
-            byte num2 = 0;
-            byte num3 = 72;
+            byte value = 0;
+            byte indexByte = 0;
+            byte key = 72;
 
             for (int i = 0; i < data.Length; i++)
             {
-                num = data[i];
-                num2 = (byte)(i % 0x100);
-                num = (byte)(num ^ num3);
-                num = (byte)(num ^ num2);
-                data[i] = num;
+                value = data[i];
+                indexByte = (byte)(i % 0x100);
+                value = (byte)(value ^ key);
+                value = (byte)(value ^ indexByte);
+                data[i] = value;
             }
             return data;
         }
