@@ -348,8 +348,7 @@ namespace Toolkit.DeviceManager
 					szHashCode[i] = (char)(nHashCode + 61);
 				}
 			}
-			string shaHashCode = new string(szHashCode);
-			return shaHashCode;
+			return new string(szHashCode);
 		}
 		bool IsContains(IDevice device)
 		{

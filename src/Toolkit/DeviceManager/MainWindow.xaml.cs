@@ -851,12 +851,11 @@ namespace Toolkit.DeviceManager
             {
                 try
                 {
-                    ListView m_listBox = listBoxDevice;
-                    if ((m_listBox == null) || (m_listBox.SelectedIndex < 0))
+                    if ((listBoxDevice == null) || (listBoxDevice.SelectedIndex < 0))
                     {
                         return;
                     }
-                    Device devSel = (Device)m_listBox.SelectedItem;
+                    Device devSel = (Device)listBoxDevice.SelectedItem;
                     if (txtBlk.Name == "lblIP")
                     {
                         // Port 80 is left out of the URL because it is the HTTP default.
@@ -904,12 +903,12 @@ namespace Toolkit.DeviceManager
         {
             try
             {
-                ListView m_listBox = (ListView)sender;
-                if ((m_listBox == null) || (m_listBox.SelectedIndex < 0))
+                ListView listView = (ListView)sender;
+                if ((listView == null) || (listView.SelectedIndex < 0))
                 {
                     return;
                 }
-                Device devSel = (Device)m_listBox.SelectedItem;
+                Device devSel = (Device)listView.SelectedItem;
                 if (devSel.HttpPort == 80)
                 {
                     System.Diagnostics.Process.Start("http://" + devSel.IP);
