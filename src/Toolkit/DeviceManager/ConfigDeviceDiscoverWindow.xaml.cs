@@ -71,7 +71,6 @@ namespace Toolkit.DeviceManager
 		bool UpdateParam()
 		{
 			ConfigDeviceDiscover.Param param;
-			param = new ConfigDeviceDiscover.Param();
 			if (ConfigDeviceDiscover.Instance.GetConfig(out param))
 			{
 				this.chkMulticast.IsChecked = param.bMulticast;

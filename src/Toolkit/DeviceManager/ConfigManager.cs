@@ -255,7 +255,7 @@ namespace Toolkit.DeviceManager
                 return false;
             }
 
-            JsonData defaultTab = new JsonData();
+            JsonData defaultTab;
 
             // 查找指定配置的缺省表
             if (!getDefault(name, out defaultTab))

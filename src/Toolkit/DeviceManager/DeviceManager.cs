@@ -453,7 +453,6 @@ namespace Toolkit.DeviceManager
 				IsSearch = true;
 
 				ConfigDeviceDiscover.Param conf;
-				conf = new ConfigDeviceDiscover.Param();
 				// If the config cannot be read, this search is skipped and the thread waits for
 				// the next start.
 				if (!ConfigDeviceDiscover.Instance.GetConfig(out conf))

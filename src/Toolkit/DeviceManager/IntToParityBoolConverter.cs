@@ -7,14 +7,13 @@ namespace Toolkit.DeviceManager
 	/// Maps an int to true when even and false when odd. A null or non-int value throws on the
 	/// cast.
 	/// </summary>
-	public class IntToParityBoolConverter : System.Windows.Data.IValueConverter
+	public class IntToParityBoolConverter : IValueConverter
 	{
 		#region IValueConverter 成员
 
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
-			var val = (int)value;
-			return val % 2 == 0;
+			return (int)value % 2 == 0;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
