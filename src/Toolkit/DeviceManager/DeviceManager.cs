@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 
 namespace Toolkit.DeviceManager
 {
-	// Wait Thread (Seach Device)
+	// Wait Thread (Search Device)
 	// Find New Device: Callback
 	// Device Properties
 	// Modify Configuration
@@ -154,8 +154,7 @@ namespace Toolkit.DeviceManager
 				{
 					if (dev.Selected)
 					{
-						Device d = ((Device)dev).Clone();
-						listDevice.Add(d);
+						listDevice.Add(((Device)dev).Clone());
 					}
 				}
 			}

@@ -27,14 +27,12 @@ namespace Toolkit.DeviceManager
 		public static bool Show(String text, string title, bool bWarnImage, Window owner)
 		{
 			_msgBox = new MsgBox();
-			bool bRe = _msgBox.ShowDialog(text, title, bWarnImage, false,null, owner) == true;
-			return bRe;
+			return _msgBox.ShowDialog(text, title, bWarnImage, false,null, owner) == true;
 		}
 		public static bool Show(String text, string title, bool bWarnImage, bool bAlignmentCenter, Window owner)
 		{
 			_msgBox = new MsgBox();
-			bool bRe = _msgBox.ShowDialog(text, title, bWarnImage, bAlignmentCenter,null, owner) == true;
-			return bRe;
+			return _msgBox.ShowDialog(text, title, bWarnImage, bAlignmentCenter,null, owner) == true;
 		}
 		/// <summary>
 		/// 显示消息提示框
@@ -45,14 +43,12 @@ namespace Toolkit.DeviceManager
 		{
 			_msgBox = new MsgBox();
 			// The default title is not passed through translation.
-			bool bRe = _msgBox.ShowDialog(text, "信息", true, false, null, owner) == true;
-			return bRe;
+			return _msgBox.ShowDialog(text, "信息", true, false, null, owner) == true;
 		}
 		public static bool Show(string text, string title, bool bAlignmentCenter, string imgPath, Window owner)
 		{
 			_msgBox = new MsgBox();
-			bool bRe = _msgBox.ShowDialog(text, title, true, bAlignmentCenter, imgPath, owner) == true;
-			return bRe;
+			return _msgBox.ShowDialog(text, title, true, bAlignmentCenter, imgPath, owner) == true;
 		}
 
 		public MsgBox()
