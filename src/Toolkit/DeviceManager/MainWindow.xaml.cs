@@ -388,8 +388,8 @@ namespace Toolkit.DeviceManager
                 {
                     JsonData data = null;
                     JsonData data3A = null;
-                    // Both queries must succeed. When both fail, strMsg holds the error text of
-                    // the last failing call.
+                    // Both queries must succeed. The second is asked only after the first succeeds,
+                    // so strMsg holds the error text of the call that failed.
                     if (!webClient.GetProductDefinition("Device", out data, out strMsg) || !webClient.GetBootParameter("PRODUCT_3A_NAME", out data3A, out strMsg))
                     {
                         strMsg = T("Query device model fail") + T(",") + strMsg;
